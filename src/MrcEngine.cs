@@ -128,7 +128,7 @@ namespace CustomMrcCompressor
             using (var page = new Bitmap(file))
             {
                 AddPage(doc, page, s, layer);
-                doc.Save(output, false);
+                Save(doc, output, s.CreatePdfA);
             }
         }
 
@@ -156,7 +156,7 @@ namespace CustomMrcCompressor
                     }
                     Logger.Log($"Seite {i + 1}/{inputs.Count} fertig: {inputs[i]}");
                 }
-                doc.Save(output);
+                using (var f = File.Create(output)) Save(doc, f, s.CreatePdfA);
             }
         }
 
@@ -164,8 +164,32 @@ namespace CustomMrcCompressor
         {
             var doc = new PdfDocument();
             doc.Info.Creator = "MRC Kompressor";
-            if (s.CreatePdfA) doc.SetPdfA();
+            if (s.CreatePdfA)
+            {
+                // PDFsharp adds the XMP metadata and the sRGB output intent.
+                doc.SetPdfA();
+                doc.Version = 14;
+            }
             return doc;
+        }
+
+        private static void Save(PdfDocument doc, Stream output, bool pdfA)
+        {
+            if (!pdfA)
+            {
+                doc.Save(output, false);
+                return;
+            }
+            // PDFsharp names conformance A, but the pages are not tagged: the file is PDF/A-1b.
+            // The replacement has the same length, so the file's offsets stay valid.
+            var latin1 = Encoding.GetEncoding(28591);
+            using (var ms = new MemoryStream())
+            {
+                doc.Save(ms, false);
+                byte[] bytes = latin1.GetBytes(latin1.GetString(ms.ToArray())
+                    .Replace("<pdfaid:conformance>A</pdfaid:conformance>", "<pdfaid:conformance>B</pdfaid:conformance>"));
+                output.Write(bytes, 0, bytes.Length);
+            }
         }
 
         private static void AddPage(PdfDocument doc, Bitmap src, MrcSettings s, int layer)
@@ -194,6 +218,7 @@ namespace CustomMrcCompressor
                 {
                     using (Bitmap rendered = RenderLayers(layers, w, h))
                     {
+                        rendered.SetResolution((float)dpiX, (float)dpiY);
                         if (bake) traced = ReadBgr(rendered);
                         else using (Bitmap mask = SegmentationEngine.ConvertTo1bpp(rendered, 128)) ink = ReadMask(mask);
                     }
@@ -355,14 +380,13 @@ namespace CustomMrcCompressor
                 img.Crop(new MagickGeometry(box.X, box.Y, (uint)box.Width, (uint)box.Height));
                 img.ResetPage();
             }
+            // Baked text keeps the full resolution.
+            int scale = baked != null ? 1 : Math.Max(1, s.BgDownscale);
+            if (scale > 1) img.Resize(Math.Max(1u, img.Width / (uint)scale), Math.Max(1u, img.Height / (uint)scale));
             if (s.Saturation != 1f) img.Modulate(new Percentage(100), new Percentage(s.Saturation * 100), new Percentage(100));
             if (s.BlurStrength > 0) img.Blur(0, s.BlurStrength);
             if (s.Sharpen > 0) img.Sharpen(0, s.Sharpen / 4.0);
             if (s.EdgeEnhance > 0) img.UnsharpMask(0, 1.5, s.EdgeEnhance / 10.0, 0);
-            img.Posterize(s.PosterizationLevels);
-            // Baked text keeps the full resolution.
-            int scale = baked != null ? 1 : Math.Max(1, s.BgDownscale);
-            if (scale > 1) img.Resize(Math.Max(1u, img.Width / (uint)scale), Math.Max(1u, img.Height / (uint)scale));
             if (s.UseChromaSubsampling)
             {
                 // Colour detail at about half resolution; Y is the first channel in YCbCr.
@@ -370,8 +394,9 @@ namespace CustomMrcCompressor
                 img.Blur(0, 1.0, Channels.Green | Channels.Blue);
                 img.ColorSpace = ColorSpace.sRGB;
             }
+            img.Posterize(s.PosterizationLevels);
             if (s.Jp2ColorDepth > 0) img.Quantize(new QuantizeSettings { Colors = (uint)s.Jp2ColorDepth, DitherMethod = DitherMethod.No });
-            img.Quality = (uint)Math.Max(1, Math.Min(99, s.BgQuality));
+            img.Quality = (uint)Math.Max(1, Math.Min(100, s.BgQuality));
             img.Settings.SetDefine(MagickFormat.Jpeg, "sampling-factor", s.UseChromaSubsampling ? "2x2" : "1x1");
             img.ColorType = ColorType.TrueColor;
             return img;

@@ -103,6 +103,7 @@ namespace CustomMrcCompressor
                         else if (arg == "--sharpen") s.Sharpen = int.Parse(args[i + 1]);
                         else if (arg == "--blobsize") s.MaxBlobSize = int.Parse(args[i + 1]);
                         else if (arg == "--blur") s.BlurStrength = int.Parse(args[i + 1]);
+                        else if (arg == "--posterize") s.PosterizationLevels = int.Parse(args[i + 1]);
                         else if (arg == "--autothresh") s.AutoDetectionThresholdPercent = float.Parse(args[i + 1], CultureInfo.InvariantCulture);
                         else if (arg == "--mode")
                         {
