@@ -10,7 +10,7 @@ using ImageMagick;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
-using PdfSharp.Pdf.Filters;
+using PdfSharp.Pdf.IO;
 
 namespace CustomMrcCompressor
 {
@@ -164,6 +164,9 @@ namespace CustomMrcCompressor
         {
             var doc = new PdfDocument();
             doc.Info.Creator = "MRC Kompressor";
+            // Under Mono PDFsharp's own Flate streams come out truncated, so it compresses none.
+            doc.Options.NoCompression = true;
+            doc.Options.CompressContentStreams = false;
             if (s.CreatePdfA)
             {
                 // PDFsharp adds the XMP metadata and the sRGB output intent.
@@ -246,25 +249,29 @@ namespace CustomMrcCompressor
                 }
                 if (layer != 2 && !keepVector && !bake)
                 {
-                    // Stencil mask: a 0 bit is text and is painted in the fill colour, black.
-                    int rowBytes = (w + 7) / 8;
-                    byte[] bits = new byte[rowBytes * h];
-                    for (int i = 0; i < bits.Length; i++) bits[i] = 0xFF;
-                    for (int y = 0; y < h; y++)
-                        for (int x = 0; x < w; x++)
-                            if (ink[y * w + x]) bits[y * rowBytes + x / 8] &= (byte)~(0x80 >> (x % 8));
-                    var img = AddImage(page, "/MrcMask", Filtering.FlateDecode.Encode(bits, PdfFlateEncodeMode.BestCompression), w, h, "/FlateDecode");
+                    // Stencil mask in CCITT Group 4. Magick.NET codes the text as white runs, so
+                    // BlackIs1 makes it a 0 sample, which is painted in the fill colour.
+                    byte[] gray = new byte[w * h];
+                    for (int i = 0; i < gray.Length; i++) gray[i] = ink[i] ? (byte)0 : (byte)255;
+                    byte[] g4;
+                    using (var m = new MagickImage())
+                    {
+                        m.ReadPixels(gray, new PixelReadSettings((uint)w, (uint)h, StorageType.Char, "I"));
+                        g4 = m.ToByteArray(MagickFormat.Group4);
+                    }
+                    var img = AddImage(page, "/MrcMask", g4, w, h, "/CCITTFaxDecode");
+                    var parms = new PdfDictionary(doc);
+                    parms.Elements.SetInteger("/K", -1);
+                    parms.Elements.SetInteger("/Columns", w);
+                    parms.Elements.SetInteger("/Rows", h);
+                    parms.Elements.SetBoolean("/BlackIs1", true);
+                    img.Elements["/DecodeParms"] = parms;
                     img.Elements.SetBoolean("/ImageMask", true);
                     img.Elements.SetInteger("/BitsPerComponent", 1);
                     ops.AppendFormat(inv, "q 0 g {0:0.###} 0 0 {1:0.###} 0 0 cm /MrcMask Do Q\n", wPt, hPt);
                 }
+                if (layer != 2 && keepVector) AddVectorLayers(page, layers, wPt, hPt, ops);
                 page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops.ToString()));
-
-                if (layer != 2 && keepVector)
-                {
-                    using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
-                        DrawLayers(gfx, layers, wPt, hPt);
-                }
             }
             finally
             {
@@ -281,16 +288,48 @@ namespace CustomMrcCompressor
             img.Elements.SetInteger("/Height", h);
             img.Elements.SetName("/Filter", filter);
             img.CreateStream(data);
-            page.Owner.Internals.AddObject(img);
+            AddXObject(page, name, img);
+            return img;
+        }
 
+        private static void AddXObject(PdfPage page, string name, PdfDictionary xobject)
+        {
+            page.Owner.Internals.AddObject(xobject);
             var xobjects = page.Resources.Elements.GetDictionary("/XObject");
             if (xobjects == null)
             {
                 xobjects = new PdfDictionary(page.Owner);
                 page.Resources.Elements["/XObject"] = xobjects;
             }
-            xobjects.Elements[name] = img.Reference;
-            return img;
+            xobjects.Elements[name] = xobject.Reference;
+        }
+
+        /// <summary>
+        /// Places each traced PDF, in its own colour, as a form over the whole page area. The
+        /// traced page's content stream is taken over as it is, still compressed.
+        /// </summary>
+        private static void AddVectorLayers(PdfPage page, List<VectorizationEngine.VectorLayer> layers, double wPt, double hPt, StringBuilder ops)
+        {
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            for (int i = 0; i < layers.Count; i++)
+            {
+                using (var traced = PdfReader.Open(layers[i].PdfPath, PdfDocumentOpenMode.Import))
+                {
+                    PdfPage tracedPage = traced.Pages[0];
+                    PdfDictionary content = tracedPage.Elements.GetDictionary("/Contents");
+                    double tw = tracedPage.Width.Point, th = tracedPage.Height.Point;
+
+                    var form = new PdfDictionary(page.Owner);
+                    form.Elements.SetName("/Type", "/XObject");
+                    form.Elements.SetName("/Subtype", "/Form");
+                    form.Elements["/BBox"] = new PdfArray(page.Owner, new PdfReal(0), new PdfReal(0), new PdfReal(tw), new PdfReal(th));
+                    form.Elements["/Resources"] = new PdfDictionary(page.Owner);
+                    if (content.Elements["/Filter"] != null) form.Elements.SetName("/Filter", content.Elements.GetName("/Filter"));
+                    form.CreateStream(content.Stream.Value);
+                    AddXObject(page, "/MrcVec" + i, form);
+                    ops.AppendFormat(inv, "q {0:0.#####} 0 0 {1:0.#####} 0 0 cm /MrcVec{2} Do Q\n", wPt / tw, hPt / th, i);
+                }
+            }
         }
 
         /// <summary>
@@ -317,26 +356,19 @@ namespace CustomMrcCompressor
         }
 
         /// <summary>
-        /// Draws the traced PDFs over the whole page area in their own colours.
-        /// </summary>
-        private static void DrawLayers(XGraphics gfx, List<VectorizationEngine.VectorLayer> layers, double wPt, double hPt)
-        {
-            foreach (var l in layers)
-                using (var form = XPdfForm.FromFile(l.PdfPath)) gfx.DrawImage(form, 0, 0, wPt, hPt);
-        }
-
-        /// <summary>
         /// Renders the traced layers together onto white at w x h pixels with PDFium.
         /// </summary>
         private static Bitmap RenderLayers(List<VectorizationEngine.VectorLayer> layers, int w, int h)
         {
-            using (var doc = new PdfDocument())
+            using (var doc = NewDocument(new MrcSettings()))
             using (var ms = new MemoryStream())
             {
                 PdfPage page = doc.AddPage();
                 page.Width = XUnit.FromPoint(w);
                 page.Height = XUnit.FromPoint(h);
-                using (var gfx = XGraphics.FromPdfPage(page)) DrawLayers(gfx, layers, w, h);
+                var ops = new StringBuilder();
+                AddVectorLayers(page, layers, w, h, ops);
+                page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops.ToString()));
                 doc.Save(ms, false);
                 using (var pdf = PdfiumViewer.PdfDocument.Load(ms)) return pdf.Render(0, w, h);
             }

@@ -58,6 +58,13 @@ namespace MrcCompressor.Tests
             Assert.Single(Pages.Backgrounds(whole));
             Assert.Single(Pages.Masks(mask));
             Assert.Empty(Pages.Backgrounds(mask));
+            // Rendered, the mask is black text on white paper.
+            using (var pdf = PdfiumViewer.PdfDocument.Load(new MemoryStream(Pages.Convert(Pages.Text(), s, 1))))
+            using (var bmp = pdf.Render(0, 600, 400))
+            {
+                Assert.True(bmp.GetPixel(5, 5).GetBrightness() > 0.9f);
+                Assert.True(Pages.DarkPixels(bmp) > 1000);
+            }
             Assert.Empty(Pages.Masks(background));
             Assert.Single(Pages.Backgrounds(background));
         }

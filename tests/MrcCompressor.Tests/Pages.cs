@@ -86,6 +86,15 @@ namespace MrcCompressor.Tests
             }
         }
 
+        public static int DarkPixels(Bitmap bmp)
+        {
+            int dark = 0;
+            for (int y = 0; y < bmp.Height; y++)
+                for (int x = 0; x < bmp.Width; x++)
+                    if (bmp.GetPixel(x, y).GetBrightness() < 0.3f) dark++;
+            return dark;
+        }
+
         public static PdfDocument Open(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
 
         /// <summary>The XObjects that a page draws: images and forms.</summary>

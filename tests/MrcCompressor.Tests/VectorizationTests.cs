@@ -8,7 +8,7 @@ namespace MrcCompressor.Tests
     {
         private static PdfSharp.Pdf.PdfPage Page(MrcSettings s) => Pages.Open(Pages.Convert(Pages.Text(), s)).Pages[0];
 
-        private static byte[] MaskBits(PdfSharp.Pdf.PdfPage page) => Assert.Single(Pages.Masks(page)).Stream.UnfilteredValue;
+        private static byte[] MaskBits(PdfSharp.Pdf.PdfPage page) => Assert.Single(Pages.Masks(page)).Stream.Value;
 
         [Fact]
         public void KeepVectorPlacesTracedOutlinesInsteadOfTheMask()
