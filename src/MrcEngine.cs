@@ -114,7 +114,7 @@ namespace CustomMrcCompressor
                 bool ink = lum < 110 && sat < 60;
                 if (!paper && !ink) picture++;
             }
-            double share = picture * 300.0 / Math.Max(1, bgr.Length);
+            double share = picture * 100.0 / Math.Max(1, bgr.Length / 3);
             return share > percent ? ProcessingMode.ImageOptimized : ProcessingMode.TextOptimized;
         }
 

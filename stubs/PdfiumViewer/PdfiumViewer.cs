@@ -63,7 +63,8 @@ namespace PdfiumViewer
             return new PdfDocument(ms.ToArray());
         }
 
-        public int PageCount => NativeMethods.FPDF_GetPageCount(_doc);
+        /// <summary>A disposed document has no pages left to show.</summary>
+        public int PageCount => _doc == IntPtr.Zero ? 0 : NativeMethods.FPDF_GetPageCount(_doc);
 
         /// <summary>Page size in PDF points.</summary>
         public SizeF GetPageSize(int page)
