@@ -17,18 +17,17 @@ namespace MrcCompressor.Tests
             MrcEngine.LoadConfiguration();
         }
 
-        /// <summary>Runs the program's own Main, as the command line does.</summary>
-        internal static byte[] RunProgram(params string[] args)
+        private static string Out => Path.Combine(Pages.Dir, "out.pdf");
+
+        /// <summary>Runs the program's own Main, as the command line does, and reads Out.</summary>
+        private static byte[] RunProgram(params string[] args)
         {
             string text = Pages.Text(), photo = Pages.Photo();
             for (int i = 0; i < args.Length; i++) args[i] = args[i] == "text" ? text : args[i] == "photo" ? photo : args[i];
-            string output = Path.Combine(Pages.Dir, "out.pdf");
-            File.Delete(output);
+            File.Delete(Out);
             typeof(MrcEngine).Assembly.EntryPoint.Invoke(null, new object[] { args });
-            return File.ReadAllBytes(output);
+            return File.ReadAllBytes(Out);
         }
-
-        internal static string Out => Path.Combine(Pages.Dir, "out.pdf");
 
         [Fact]
         public void CommandLineWritesOneMrcPagePerInput()
