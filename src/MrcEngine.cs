@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using ImageMagick;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
 namespace CustomMrcCompressor
@@ -35,6 +34,7 @@ namespace CustomMrcCompressor
         public static MrcConfig GlobalConfig { get; private set; } = new MrcConfig();
 
         private static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MrcConfig.xml");
+        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
         [DllImport("libdl.so.2")]
         private static extern IntPtr dlopen(string file, int mode);
@@ -228,7 +228,6 @@ namespace CustomMrcCompressor
                 }
 
                 var ops = new StringBuilder();
-                var inv = System.Globalization.CultureInfo.InvariantCulture;
                 if (layer != 1)
                 {
                     using (var bg = BuildBackground(bgr, ink, w, h, s, traced, out Rectangle box))
@@ -242,7 +241,7 @@ namespace CustomMrcCompressor
                                 img.Elements.SetName("/ColorSpace", "/DeviceRGB");
                                 img.Elements.SetInteger("/BitsPerComponent", 8);
                             }
-                            ops.AppendFormat(inv, "q {0:0.###} 0 0 {1:0.###} {2:0.###} {3:0.###} cm /MrcBg Do Q\n",
+                            ops.AppendFormat(Inv, "q {0:0.###} 0 0 {1:0.###} {2:0.###} {3:0.###} cm /MrcBg Do Q\n",
                                 box.Width * 72.0 / dpiX, box.Height * 72.0 / dpiY, box.X * 72.0 / dpiX, (h - box.Bottom) * 72.0 / dpiY);
                         }
                     }
@@ -268,7 +267,7 @@ namespace CustomMrcCompressor
                     img.Elements["/DecodeParms"] = parms;
                     img.Elements.SetBoolean("/ImageMask", true);
                     img.Elements.SetInteger("/BitsPerComponent", 1);
-                    ops.AppendFormat(inv, "q 0 g {0:0.###} 0 0 {1:0.###} 0 0 cm /MrcMask Do Q\n", wPt, hPt);
+                    ops.AppendFormat(Inv, "q 0 g {0:0.###} 0 0 {1:0.###} 0 0 cm /MrcMask Do Q\n", wPt, hPt);
                 }
                 if (layer != 2 && keepVector) AddVectorLayers(page, layers, wPt, hPt, ops);
                 page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops.ToString()));
@@ -310,7 +309,6 @@ namespace CustomMrcCompressor
         /// </summary>
         private static void AddVectorLayers(PdfPage page, List<VectorizationEngine.VectorLayer> layers, double wPt, double hPt, StringBuilder ops)
         {
-            var inv = System.Globalization.CultureInfo.InvariantCulture;
             for (int i = 0; i < layers.Count; i++)
             {
                 using (var traced = PdfReader.Open(layers[i].PdfPath, PdfDocumentOpenMode.Import))
@@ -327,7 +325,7 @@ namespace CustomMrcCompressor
                     if (content.Elements["/Filter"] != null) form.Elements.SetName("/Filter", content.Elements.GetName("/Filter"));
                     form.CreateStream(content.Stream.Value);
                     AddXObject(page, "/MrcVec" + i, form);
-                    ops.AppendFormat(inv, "q {0:0.#####} 0 0 {1:0.#####} 0 0 cm /MrcVec{2} Do Q\n", wPt / tw, hPt / th, i);
+                    ops.AppendFormat(Inv, "q {0:0.#####} 0 0 {1:0.#####} 0 0 cm /MrcVec{2} Do Q\n", wPt / tw, hPt / th, i);
                 }
             }
         }
