@@ -533,6 +533,7 @@ namespace CustomMrcCompressor
             UpdateSlider(_trSat, (int)(p.Saturation * 100));
             UpdateSlider(_trEdgeEnhance, p.EdgeEnhance);
             UpdateSlider(_trPosterize, p.PosterizationLevels);
+            if (_trBlur != null) UpdateSlider(_trBlur, p.BlurStrength);
 
             _settings.BgDownscale = p.BgDownscale;
             _settings.BgQuality = p.BgQuality;
@@ -637,6 +638,7 @@ namespace CustomMrcCompressor
             UpdateSlider(_trSat, (int)(p.Saturation * 100));
             UpdateSlider(_trEdgeEnhance, p.EdgeEnhance);
             UpdateSlider(_trPosterize, p.PosterizationLevels);
+            if (_trBlur != null) UpdateSlider(_trBlur, p.BlurStrength);
 
             _settings.BgDownscale = p.BgDownscale;
             _settings.BgQuality = p.BgQuality;
@@ -673,7 +675,7 @@ namespace CustomMrcCompressor
                     _currentFiles.AddRange(ofd.FileNames);
                     _currentIndex = 0;
 
-                    LoadCurrentImage();
+                    if (!LoadCurrentImage()) return;
 
                     _currentFile = ofd.FileName;
                     if (_originalBitmap != null) _originalBitmap.Dispose();
@@ -692,15 +694,19 @@ namespace CustomMrcCompressor
             }
         }
 
-        private void LoadCurrentImage()
+        private bool LoadCurrentImage()
         {
             // An empty list or an out-of-range index leaves the current image untouched.
-            if (_currentFiles.Count == 0 || _currentIndex < 0 || _currentIndex >= _currentFiles.Count) return;
+            if (_currentFiles.Count == 0 || _currentIndex < 0 || _currentIndex >= _currentFiles.Count) return false;
 
+            // An unreadable file is reported and also leaves the current image untouched.
+            Bitmap loaded;
+            try { loaded = new Bitmap(_currentFiles[_currentIndex]); }
+            catch (Exception ex) { MessageBox.Show(ex.Message); return false; }
             if (_originalBitmap != null) _originalBitmap.Dispose();
 
             _currentFile = _currentFiles[_currentIndex];
-            _originalBitmap = new Bitmap(_currentFile);
+            _originalBitmap = loaded;
             _pbOriginal.Image = _originalBitmap;
 
             _lblHeaderPrev.Text = $"VORSCHAU ({_currentIndex + 1}/{_currentFiles.Count})";
@@ -724,6 +730,7 @@ namespace CustomMrcCompressor
 
             UpdateCmdDisplay();
             RecalculatePreview();
+            return true;
         }
 
         private void RecalculatePreview()
@@ -746,7 +753,7 @@ namespace CustomMrcCompressor
             {
                 // The previous document and its stream are released before a new stream replaces
                 // them. The viewer keeps showing the old document until Document is reassigned
-                // below.
+                // below, or cleared when the page fails.
                 if (_currentPdfDoc != null) _currentPdfDoc.Dispose();
                 if (_currentPdfStream != null) _currentPdfStream.Dispose();
                 _currentPdfStream = new MemoryStream();
@@ -786,7 +793,16 @@ namespace CustomMrcCompressor
                 if (_pnlBusy != null) _pnlBusy.BackColor = Color.LightGreen;
             }
 
-            catch (Exception ex) { MessageBox.Show(ex.Message); }
+            catch (Exception ex)
+            {
+                // A failed page leaves neither a disposed document in the viewer nor the busy state.
+                _pdfViewer.Document = null;
+                if (_currentPdfDoc != null) _currentPdfDoc.Dispose();
+                _currentPdfDoc = null;
+                _lblStatus.Text = "Fehler bei der Berechnung.";
+                if (_pnlBusy != null) _pnlBusy.BackColor = Color.LightGreen;
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void SetZoom(double zoom)

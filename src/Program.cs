@@ -88,8 +88,7 @@ namespace CustomMrcCompressor
                 // Parameterized Flags
                 if (i + 1 < args.Length)
                 {
-                    // An unparsable or out-of-range value is swallowed, so the setting keeps its
-                    // previous value and the run continues.
+                    // An unparsable or out-of-range value stops the run with an error.
                     try
                     {
                         if (arg == "--threshold") s.TextThreshold = byte.Parse(args[i + 1]);
@@ -115,7 +114,7 @@ namespace CustomMrcCompressor
                             else s.Mode = ProcessingMode.Auto;
                         }
                     }
-                    catch { }
+                    catch { Console.WriteLine($"Ungültiger Wert für {args[i]}: {args[i + 1]}"); Environment.ExitCode = 1; return; }
                 }
             }
 
@@ -127,9 +126,9 @@ namespace CustomMrcCompressor
             }
             catch (Exception ex)
             {
-                // Errors are logged rather than rethrown, so the process ends normally even when
-                // the batch fails.
+                // Errors are logged rather than rethrown; the exit code reports the failure.
                 Logger.Error("Kritischer Fehler im Batch-Vorgang", ex);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -64,7 +64,7 @@ namespace CustomMrcCompressor
         }
 
         /// <summary>
-        /// Only 8bpp and 4bpp layouts are decoded. Any other indexed format is read as 4bpp.
+        /// Only 8bpp, 4bpp and 1bpp layouts are decoded. Any other indexed format is read as 4bpp.
         /// </summary>
         private static unsafe List<VectorLayer> ProcessIndexedBitmap(Bitmap indexed)
         {
@@ -102,6 +102,7 @@ namespace CustomMrcCompressor
                     int srcStride = srcData.Stride;
                     int dstStride = dstData.Stride;
                     bool is8bpp = indexed.PixelFormat == PixelFormat.Format8bppIndexed;
+                    bool is1bpp = indexed.PixelFormat == PixelFormat.Format1bppIndexed;
 
                     Parallel.For(0, h, y =>
                     {
@@ -116,6 +117,7 @@ namespace CustomMrcCompressor
                         {
                             int pIdx = 0;
                             if (is8bpp) pIdx = rowS[x];
+                            else if (is1bpp) pIdx = (rowS[x / 8] >> (7 - (x % 8))) & 1;
                             else
                             {
                                 int bIdx = x / 2;

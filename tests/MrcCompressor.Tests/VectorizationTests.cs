@@ -10,6 +10,12 @@ namespace MrcCompressor.Tests
 
         private static byte[] MaskBits(PdfSharp.Pdf.PdfPage page) => Assert.Single(Pages.Masks(page)).Stream.Value;
 
+        private static int DarkMaskPixels(MrcSettings s)
+        {
+            using (var pdf = PdfiumViewer.PdfDocument.Load(new System.IO.MemoryStream(Pages.Convert(Pages.Text(), s, 1))))
+            using (var bmp = pdf.Render(0, 600, 400)) return Pages.DarkPixels(bmp);
+        }
+
         [Fact]
         public void KeepVectorPlacesTracedOutlinesInsteadOfTheMask()
         {
@@ -36,6 +42,16 @@ namespace MrcCompressor.Tests
 
             Assert.NotEqual(plain, MaskBits(page));
             Assert.DoesNotContain(Pages.XObjects(page), x => x.Elements.GetName("/Subtype") == "/Form");
+        }
+
+        [Fact]
+        public void TwoColourTraceKeepsTheTextShapes()
+        {
+            int plain = DarkMaskPixels(new MrcSettings { Mode = ProcessingMode.TextOptimized });
+            // Two colours quantize into a 1bpp bitmap.
+            int traced = DarkMaskPixels(new MrcSettings { Mode = ProcessingMode.TextOptimized, VectorizeBackground = true, PosterizationLevels = 2 });
+
+            Assert.InRange(traced, plain / 2, plain * 3 / 2);
         }
 
         [Fact]
