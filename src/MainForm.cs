@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
 using PdfiumViewer;
-using CustomMrcCompressor;
 
 namespace CustomMrcCompressor
 {
@@ -19,7 +18,7 @@ namespace CustomMrcCompressor
         private SplitContainer _splitView;
         private Panel _pnlOrigContainer;
         private PictureBox _pbOriginal;
-        private PdfiumViewer.PdfViewer _pdfViewer;
+        private PdfViewer _pdfViewer;
         private Label _lblHeaderPrev, _lblStatus;
         /// <summary>
         /// Red while a preview is being computed, light green when ready.
@@ -188,7 +187,7 @@ namespace CustomMrcCompressor
             tools.Controls.Add(MakeHeader("--- ANSICHT ---"));
             // The zoom slider does not re-render the PDF on release; SetZoom only rescales. The
             // range 10..400 maps to factors 0.1..4.0.
-            tools.Controls.Add(MakeSlider("Zoom (%)", 10, 400, 100, v => SetZoom(v / 100.0), out TrackBar dummyZoom, autoUpdate: false));
+            tools.Controls.Add(MakeSlider("Zoom (%)", 10, 400, 100, v => SetZoom(v / 100.0), out _, autoUpdate: false));
 
             // MODE
             tools.Controls.Add(MakeHeader("--- MODUS ---"));
@@ -354,7 +353,7 @@ namespace CustomMrcCompressor
             pnlPrevHeader.Controls.Add(_lblHeaderPrev);
             _splitView.Panel2.Controls.Add(pnlPrevHeader);
 
-            _pdfViewer = new PdfiumViewer.PdfViewer
+            _pdfViewer = new PdfViewer
             {
                 Dock = DockStyle.Fill,
                 ShowToolbar = false

@@ -344,8 +344,8 @@ namespace CustomMrcCompressor
 
             bmp.UnlockBits(data);
             ColorPalette p = bmp.Palette;
-            p.Entries[0] = System.Drawing.Color.Black;
-            p.Entries[1] = System.Drawing.Color.White;
+            p.Entries[0] = Color.Black;
+            p.Entries[1] = Color.White;
             bmp.Palette = p;
             return bmp;
         }
@@ -402,8 +402,8 @@ namespace CustomMrcCompressor
             dst.UnlockBits(dstData);
 
             ColorPalette p = dst.Palette;
-            p.Entries[0] = System.Drawing.Color.Black;
-            p.Entries[1] = System.Drawing.Color.White;
+            p.Entries[0] = Color.Black;
+            p.Entries[1] = Color.White;
             dst.Palette = p;
             return dst;
         }

@@ -25,7 +25,7 @@ namespace CustomMrcCompressor
 
             using (MemoryStream ms = new MemoryStream())
             {
-                src.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+                src.Save(ms, ImageFormat.Bmp);
                 ms.Position = 0;
                 using (MagickImage image = new MagickImage(ms))
                 {
@@ -76,7 +76,7 @@ namespace CustomMrcCompressor
             bool[] isBg = new bool[palette.Entries.Length];
             for (int i = 0; i < palette.Entries.Length; i++)
             {
-                System.Drawing.Color c = palette.Entries[i];
+                Color c = palette.Entries[i];
                 // Near-white and almost transparent palette entries are treated as paper and are
                 // never traced.
                 if (c.R > 230 && c.G > 230 && c.B > 230) isBg[i] = true;
@@ -90,7 +90,7 @@ namespace CustomMrcCompressor
             {
                 if (isBg[i]) continue;
 
-                System.Drawing.Color c = palette.Entries[i];
+                Color c = palette.Entries[i];
                 string colorHex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
 
                 using (Bitmap binBmp = new Bitmap(w, h, PixelFormat.Format1bppIndexed))
