@@ -251,7 +251,6 @@ namespace CustomMrcCompressor
             Panel pnlJp2 = new Panel { Width = MENU_WIDTH, Height = 34 };
             lblJp2.Top = 0;
             _trJp2ColorDepth.Top = 14;
-            _trJp2ColorDepth.Width = MENU_WIDTH;
             pnlJp2.Controls.Add(lblJp2);
             pnlJp2.Controls.Add(_trJp2ColorDepth);
 
@@ -481,7 +480,6 @@ namespace CustomMrcCompressor
             UpdateSlider(_trBgSens, p.BgSensitivity);
             UpdateSlider(_trSharpen, p.Sharpen);
             UpdateSlider(_trSat, (int)(p.Saturation * 100));
-            UpdateSlider(_trSat, (int)(p.Saturation * 100));
             UpdateSlider(_trEdgeEnhance, p.EdgeEnhance);
             UpdateSlider(_trPosterize, p.PosterizationLevels);
             if (_trBlur != null) UpdateSlider(_trBlur, p.BlurStrength);
@@ -540,8 +538,6 @@ namespace CustomMrcCompressor
             _settings.BgWhiteThreshold = p.BgWhiteThreshold;
             _settings.BgSensitivity = p.BgSensitivity;
             _settings.Sharpen = p.Sharpen;
-            _settings.Saturation = p.Saturation;
-            _settings.EdgeEnhance = p.EdgeEnhance;
             _settings.Saturation = p.Saturation;
             _settings.EdgeEnhance = p.EdgeEnhance;
             _settings.BlurStrength = p.BlurStrength;
@@ -874,7 +870,7 @@ namespace CustomMrcCompressor
             string mode = (_settings.Mode == ProcessingMode.Auto ? "auto" : (_settings.Mode == ProcessingMode.TextOptimized ? "text" : "image"));
 
             // Build full command string analogous to MrcSettings.ToString() logic
-            string cmd = $"{appName} {inputs.ToString()}\"{output}\" --mode {mode}" +
+            string cmd = $"{appName} {inputs}\"{output}\" --mode {mode}" +
                          $" --threshold {_settings.TextThreshold}" +
                          $" --sens {_settings.MaskSensitivity}" +
                          $" --scale {_settings.BgDownscale}" +

@@ -59,8 +59,7 @@ namespace CustomMrcCompressor
                     int g = rowPtr[x * 3 + 1];
                     int r = rowPtr[x * 3 + 2];
                     // Integer Rec.601 luma weights summing to 1000 keep the result within 0..255.
-                    int valGray = (r * 299 + g * 587 + b * 114) / 1000;
-                    gray[offset + x] = (byte)valGray;
+                    gray[offset + x] = (byte)((r * 299 + g * 587 + b * 114) / 1000);
                 }
             });
 
@@ -282,10 +281,9 @@ namespace CustomMrcCompressor
                     {
                         double avgSat = (double)totalSat / pxCount;
 
-                        int satMargin = s.MaskSensitivity;
                         // Saturation here is max-min per pixel on a 0..255 scale, compared
                         // directly against MaskSensitivity.
-                        if (avgSat > satMargin) valid = false;
+                        if (avgSat > s.MaskSensitivity) valid = false;
                     }
                 }
 
