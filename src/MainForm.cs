@@ -51,7 +51,7 @@ namespace CustomMrcCompressor
         /// Its selected index is passed straight to the engine: 0 = full PDF, 1 = mask only, 2 =
         /// background only.
         /// </summary>
-        private ComboBox _cmbLayer; // NEU
+        private ComboBox _cmbLayer;
         private CheckBox _chkBlobs;
         private CheckBox _chkVectorize, _chkKeepVector, _chkBakeVector;
 
@@ -121,7 +121,7 @@ namespace CustomMrcCompressor
             btnSave.Click += BtnSave_Click;
             tools.Controls.Add(btnSave);
 
-            // NEU: Einstellungen als Profil speichern (Menu)
+            // Einstellungen als Profil speichern (Menu)
             Button btnSaveProfile = new Button { Text = "Einstellungen als Profil speichern...", Width = MENU_WIDTH, Height = 30, BackColor = Color.Gainsboro, Margin = new Padding(0, 5, 0, 0), Font = new Font("Segoe UI", 8F) };
             ContextMenuStrip ctxProfile = new ContextMenuStrip();
 
@@ -213,7 +213,7 @@ namespace CustomMrcCompressor
             };
             tools.Controls.Add(cmbMode);
 
-            // --- NEU: LAYER VORSCHAU ---
+            // --- LAYER VORSCHAU ---
             tools.Controls.Add(MakeHeader("--- LAYER VORSCHAU ---"));
             _cmbLayer = new ComboBox { Width = MENU_WIDTH, DropDownStyle = ComboBoxStyle.DropDownList };
             _cmbLayer.Items.Add("Gesamt (PDF)");
@@ -230,7 +230,7 @@ namespace CustomMrcCompressor
 
             // SETTINGS
             tools.Controls.Add(MakeHeader("--- MRC EINSTELLUNGEN ---"));
-            // NEU: Auto-Detection-Schwelle
+            // Auto-Detection-Schwelle
             tools.Controls.Add(MakeSlider("Auto-Detect-Text/Grafik (%)", 0, 100, (int)_settings.AutoDetectionThresholdPercent, v => { _settings.AutoDetectionThresholdPercent = v; }, out _trAutoThresh));
 
             tools.Controls.Add(MakeSlider("Text Threshold (Schwarz)", 0, 255, _settings.TextThreshold, v => _settings.TextThreshold = (byte)v, out _trThreshold));
@@ -389,7 +389,7 @@ namespace CustomMrcCompressor
             t.Scroll += (s, e) => {
                 setter(t.Value);
                 l.Text = $"{title}: {t.Value}";
-                // NEU: Sofortiges Update bei jeder Änderung (auf Wunsch)
+                // Sofortiges Update der Kommandozeile bei jeder Änderung
                 UpdateCmdDisplay();
                 if (!autoUpdate) setter(t.Value);
             };
